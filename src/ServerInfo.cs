@@ -160,6 +160,9 @@ internal static class ServerInfo {
     static string S(JsonElement e, string k) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 }
 
+/// <summary>Reachable is false when the status could not be read at all.</summary>
+internal sealed record RealmStatus(bool Reachable, bool Up, bool Login, bool World, int Online, string UptimeText);
+internal sealed record NewsItem(string Title, string Text, bool Blue, string? Url, string Date, string Author, string? Image, string? Hero);
 internal sealed record SocialChar(string Guid, string Name, int Level, int Class, int Race, string Faction);
 internal sealed record Friend(string Guid, string Name, int Level, int Class, int Race, string Status, string Zone, long LastSeen);
 internal sealed record ChatMsg(long Id, string From, string To, string FromName, string ToName, int FromClass, int ToClass, string Text, long Time, bool Mine);

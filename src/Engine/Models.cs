@@ -6,10 +6,12 @@ namespace ValsaLor.Engine;
 /// The setup helper's report. The defaults for ProfileSchema (0) and ProfileMode ("") fail
 /// ValidateBackendProfileMetadata, so a report without them is rejected.
 /// </summary>
-internal record BackendResult(bool Ok, string? Error, string Build, string? LaunchPath, string? WorkingDirectory, string? DataRoot, bool Prepared, string? ProfileRoot, string PrivateBuildKey, string PrivateBuildConfigKey, string PrivateBuildConfigSha256, string CdnConfigKey, string ServerSource = "", string SourceBuildConfigKey = "", int ProfileSchema = 0, string ProfileMode = "", string Product = "", long ClientSize = 0, string ClientSha256 = "", string Warning = "", string FileVersionName = "");
+internal record BackendResult(bool Ok, string? Error, string Build, string? LaunchPath, string? WorkingDirectory, string? DataRoot, bool Prepared, string? ProfileRoot, string PrivateBuildKey, string PrivateBuildConfigKey, string PrivateBuildConfigSha256, string CdnConfigKey, string ServerSource = "", string SourceBuildConfigKey = "", int ProfileSchema = 0, string ProfileMode = "", string Product = "", long ClientSize = 0, string ClientSha256 = "", string Warning = "", string FileVersionName = "", string VerificationMode = "");
 
 internal sealed record BackendProgress(string[] Activity, int? Elapsed = null, string Detail = "", int? Percent = null, long? Completed = null, long? Total = null, double? Rate = null);
-internal sealed record GameLanguage(string Id, string Name, string Locale);
+/// <summary>The saved game choice; any part may be null when nothing was saved.</summary>
+internal sealed record LauncherSelection(string? Client, string? DataRoot, string? Language, string? Server);
+
 /// <summary>
 /// Build is in canonical Version form. Sha256 is uppercase hex from Convert.ToHexString.
 /// </summary>
