@@ -106,7 +106,11 @@ internal static class LauncherProfile
         "ValsaLor");
     internal static string SettingsPath => Path.Combine(StateRoot, "settings.json");
 
-    internal static void SelectServer(string realmlist) { }
+    /// <summary>
+    /// Applies a realmlist typed or chosen by the player. NormalizeServer's ArgumentException
+    /// reaches the caller, and the current server stays.
+    /// </summary>
+    internal static void SelectServer(string realmlist) => UseServerHost(NormalizeServer(realmlist));
 
     /// <summary>
     /// A packaged realmlist always wins. The saved one is used only when nothing is packaged, and
