@@ -154,6 +154,7 @@ internal sealed partial class MainWindow
             var identity = await LauncherProfile.ReadClientIdentityAsync(client);
             if (!LauncherProfile.AcceptsBuild(identity.Build))
             {
+                updatingBuild = identity.Build;
                 Status(LauncherProfile.UpdatingMessage(identity.Build));
                 return;
             }
