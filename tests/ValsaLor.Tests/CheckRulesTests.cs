@@ -89,12 +89,24 @@ public class CheckRulesTests
     }
 
     [Fact]
-    public void A_launcher_without_its_setup_runtime_counts_as_run_from_a_zip()
+    public void A_launcher_in_a_temp_folder_or_without_its_setup_runtime_counts_as_run_from_a_zip()
     {
-        Assert.True(ZipRunGuard.RunningFromZip(out var why));
-        Assert.StartsWith("package incomplete: ", why);
-        using (new StandInPackage())
-            Assert.False(ZipRunGuard.RunningFromZip(out _));
+        var temp = Environment.GetEnvironmentVariable("TMPDIR");
+        try
+        {
+            // Wherever this checkout is, a temp folder elsewhere makes only the package count.
+            Environment.SetEnvironmentVariable("TMPDIR", TestSupport.TempDir());
+            Assert.True(ZipRunGuard.RunningFromZip(out var why));
+            Assert.StartsWith("package incomplete: ", why);
+            using (new StandInPackage())
+            {
+                Assert.False(ZipRunGuard.RunningFromZip(out _));
+                Environment.SetEnvironmentVariable("TMPDIR", Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+                Assert.True(ZipRunGuard.RunningFromZip(out why));
+                Assert.StartsWith("temp folder: ", why);
+            }
+        }
+        finally { Environment.SetEnvironmentVariable("TMPDIR", temp); }
     }
 
     [Fact]
