@@ -24,4 +24,22 @@ public class SelectionTests
         Assert.Equal(new LauncherSelection("/games/WowB.exe", "/games/Data", "fr", "realm.example"), LauncherProfile.LoadSavedSelection());
         Assert.Equal("fr", LauncherProfile.InitialLanguageId(LauncherProfile.LoadSavedSelection()));
     }
+
+    [Fact]
+    public async Task A_chosen_client_is_checked_by_name_and_build_and_a_Forever_client_gets_its_local_copy()
+    {
+        var beta = TestSupport.MadeUpInstall();
+        Assert.Equal(beta, await LauncherProfile.ValidateClientAsync(beta));
+
+        var forever = Path.Combine(TestSupport.TempDir(), "_forever_", "Wow.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(forever)!);
+        File.Copy(beta, forever);
+        var local = await LauncherProfile.ValidateClientAsync(forever);
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(forever)!, "WowB-ForeverLocal.exe"), local);
+        Assert.Equal(File.ReadAllBytes(forever), File.ReadAllBytes(local));
+
+        var wrongName = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(beta))!, "Launcher.exe");
+        Assert.Contains("Choose Wow.exe", (await Assert.ThrowsAsync<IOException>(() => LauncherProfile.ValidateClientAsync(wrongName))).Message);
+        await Assert.ThrowsAsync<IOException>(() => LauncherProfile.ValidateClientAsync(TestSupport.MadeUpInstall("1.60.1.70170")));
+    }
 }
