@@ -16,18 +16,21 @@ internal static class CertificateTrust
     /// <summary>True when the bundled root is in the user's or the machine's trusted roots.</summary>
     internal static bool IsTrusted()
     {
-        foreach (var location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
-        {
-            // A missing bundle or a store that cannot be opened counts as not trusted there.
-            try
+        X509Certificate2 bundled;
+        try { bundled = Load(); }
+        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException) { return false; }
+        using (bundled)
+            foreach (var location in new[] { StoreLocation.CurrentUser, StoreLocation.LocalMachine })
             {
-                using var bundled = Load();
-                using var store = new X509Store(StoreName.Root, location);
-                store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
-                if (store.Certificates.Find(X509FindType.FindByThumbprint, bundled.Thumbprint, false).Count > 0) return true;
+                // A store that cannot be opened counts as not trusting it.
+                try
+                {
+                    using var store = new X509Store(StoreName.Root, location);
+                    store.Open(OpenFlags.ReadOnly | OpenFlags.OpenExistingOnly);
+                    if (store.Certificates.Find(X509FindType.FindByThumbprint, bundled.Thumbprint, false).Count > 0) return true;
+                }
+                catch (System.Security.Cryptography.CryptographicException) { }
             }
-            catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException or IOException) { }
-        }
         return false;
     }
 }

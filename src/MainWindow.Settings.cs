@@ -39,13 +39,14 @@ internal sealed partial class MainWindow
         page.Children.Add(updateText);
         page.Children.Add(Caption("Diagnostics"));
         var buttons = new StackPanel { Orientation = Orientation.Horizontal };
-        buttons.Children.Add(ActionButton("Send diagnostics now", () =>
+        var send = ActionButton("Send diagnostics now", () =>
         {
             Diagnostics.Fire("manual");
             diagnosticsText.Text = "Diagnostics are on their way to the Zensazo team.";
-        }));
+        });
+        send.Margin = new Thickness(0);
+        buttons.Children.Add(send);
         buttons.Children.Add(ActionButton("Open the log", OpenLog));
-        ((Button)buttons.Children[0]).Margin = new Thickness(0);
         page.Children.Add(buttons);
         page.Children.Add(diagnosticsText);
         settingsTab.Content = page;
