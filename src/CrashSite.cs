@@ -77,12 +77,15 @@ internal static class CrashSite
         {
             var m = f.GetMethod();
             var t = m?.DeclaringType;
+            // An async method runs as MoveNext of a type named like "<LoadAsync>d__5"; the name
+            // between the outer brackets is the method's own.
+            var name = m?.Name == "MoveNext" && t?.Name.StartsWith('<') == true ? t.Name[1..t.Name.LastIndexOf('>')] : m?.Name;
             while (t?.DeclaringType != null && t.Name.Contains('<')) t = t.DeclaringType;
             // Ordinal prefix match on the namespace. CrashSite is excluded so the helper never
             // names itself as the culprit.
             if (t?.Namespace?.StartsWith("ValsaLor", StringComparison.Ordinal) == true
                 && t != typeof(CrashSite))
-                return t.Name + "." + Clean(m!.Name);
+                return t.Name + "." + Clean(name!);
         }
         return null;
     }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -113,7 +114,9 @@ internal static class GameInstall
             Match root = Regex.Match(block, @"([A-Za-z]:/[^\x00-\x1f]{1,240})");
             if (!root.Success) return null;
             // "C:/Games/WoW/" becomes "C:\Games\WoW".
-            string installRoot = root.Groups[1].Value.Replace('/', '\\').TrimEnd('\\');
+            // The path is stored as UTF-8, so its bytes are read back as such.
+            string installRoot = Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(root.Groups[1].Value))
+                .Replace('/', '\\').TrimEnd('\\');
 
             // Matches a version such as 1.2.3.45678; the build part must have five digits, and
             // Version is null when nothing matches.
@@ -161,9 +164,9 @@ internal static class GameInstall
         {
             why = $"Battle.net has WoW Forever {install.Version} (Zensazo needs "
                   + $"{LauncherProfile.AcceptedText}).";
-            // True when the installed version sorts after the server build, meaning relaunch;
-            // false means install.
-            return install.Version.CompareTo(server) > 0; // ahead → relaunch; behind → install
+            // True when the installed version is newer than the server build, compared part by
+            // part as numbers, meaning relaunch; false means install.
+            return Version.Parse(install.Version) > Version.Parse(server); // ahead → relaunch; behind → install
         }
 
         why = $"WoW Forever {install.Version} is installed.";
@@ -172,9 +175,9 @@ internal static class GameInstall
 
     /// <summary>
     /// The installer Blizzard publishes, downloaded to the state directory and run.
-    /// The signature is the only check: the file must be Authenticode-signed by
-    /// "Blizzard Entertainment" with a code-signing certificate that chains to a
-    /// trusted root. Anything else is deleted.
+    /// The signature is the only check: the file's bytes must match its Authenticode
+    /// signature, signed by "Blizzard Entertainment" with a code-signing certificate that
+    /// chains to a trusted root. Anything else is deleted.
     /// </summary>
     internal static async Task<string> InstallBattleNetAsync()
     {
@@ -207,7 +210,7 @@ internal static class GameInstall
                 | X509VerificationFlags.IgnoreEndRevocationUnknown
                 | X509VerificationFlags.IgnoreCertificateAuthorityRevocationUnknown
                 | X509VerificationFlags.IgnoreRootRevocationUnknown;
-            if (chain.Build(cert)) signer = cert.Subject;
+            if (SignedFileIntact(file) && chain.Build(cert)) signer = cert.Subject;
         }
         catch (Exception) { }
 
@@ -221,6 +224,47 @@ internal static class GameInstall
         // Shell execute lets Windows show the elevation prompt the installer asks for.
         Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
         return $"Started Blizzard's Battle.net installer ({signer}).";
+    }
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo { public int cbStruct; public string pcwszFilePath; public IntPtr hFile, pgKnownSubject; }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int cbStruct; public IntPtr pPolicyCallbackData, pSIPClientData;
+        public int dwUIChoice, fdwRevocationChecks, dwUnionChoice; public IntPtr pFile;
+        public int dwStateAction; public IntPtr hWVTStateData, pwszURLReference;
+        public int dwProvFlags, dwUIContext; public IntPtr pSignatureSettings;
+    }
+
+    [DllImport("wintrust.dll")]
+    private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    /// <summary>
+    /// True only when the file's Authenticode hash matches its signature (WinVerifyTrust with
+    /// WTD_HASH_ONLY_FLAG); the signer and its chain are checked by the caller.
+    /// </summary>
+    private static bool SignedFileIntact(string file)
+    {
+        var info = new WinTrustFileInfo { cbStruct = Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = file };
+        IntPtr pInfo = Marshal.AllocHGlobal(info.cbStruct);
+        try
+        {
+            Marshal.StructureToPtr(info, pInfo, false);
+            // No UI, no revocation check, a file, the hash only.
+            var data = new WinTrustData
+            {
+                cbStruct = Marshal.SizeOf<WinTrustData>(), dwUIChoice = 2, dwUnionChoice = 1, pFile = pInfo, dwProvFlags = 0x200,
+            };
+            var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
+            return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(pInfo);
+            Marshal.FreeHGlobal(pInfo);
+        }
     }
 
     internal static string Start()

@@ -92,7 +92,7 @@ internal static class ServerInfo {
             // the news comes from the server.
             string s = !string.IsNullOrEmpty(test) && File.Exists(test)
                 ? await File.ReadAllTextAsync(test)
-                : await Http.GetStringAsync("http://portal.game-server.example/launcher-news.php");
+                : await Http.GetStringAsync("https://portal.game-server.example/launcher-news.php");
             using var j = JsonDocument.Parse(s);
             // An object root without "news", or a root that is neither object nor array, throws
             // here. The catch then returns an empty list.

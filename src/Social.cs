@@ -105,7 +105,7 @@ namespace ValsaLor
         [StructLayout(LayoutKind.Sequential)]
         private struct BLOB { public int cbData; public IntPtr pbData; }
         [DllImport("crypt32.dll", SetLastError = true)]
-        private static extern bool CryptProtectData(ref BLOB i, string d, IntPtr e, IntPtr r, IntPtr p, int f, out BLOB o);
+        private static extern bool CryptProtectData(ref BLOB i, [MarshalAs(UnmanagedType.LPWStr)] string d, IntPtr e, IntPtr r, IntPtr p, int f, out BLOB o);
         [DllImport("crypt32.dll", SetLastError = true)]
         private static extern bool CryptUnprotectData(ref BLOB i, IntPtr d, IntPtr e, IntPtr r, IntPtr p, int f, out BLOB o);
         [DllImport("kernel32.dll")] private static extern IntPtr LocalFree(IntPtr h);

@@ -83,6 +83,7 @@ internal static class UpdateManifest
         string baseUrl, string kind, Validators v, TimeSpan timeout)
     {
         string body;
+        string? etag, lastModified;
         try
         {
             using var http = Http(timeout);
@@ -107,9 +108,9 @@ internal static class UpdateManifest
             }
             body = await r.Content.ReadAsStringAsync();
             // ToString keeps the quotes and any W/ prefix, which If-None-Match needs verbatim.
-            v.ETag = r.Headers.ETag?.ToString();
+            etag = r.Headers.ETag?.ToString();
             // "R" writes the RFC 1123 form that HTTP dates use.
-            v.LastModified = r.Content.Headers.LastModified?.ToString("R");
+            lastModified = r.Content.Headers.LastModified?.ToString("R");
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
@@ -119,7 +120,8 @@ internal static class UpdateManifest
         // Open throws on a bad signature, kind or channel, so that failure reaches the caller as
         // an exception rather than as Unavailable.
         var doc = Open(body, kind);
-        v.Body = body;      // only after the signature/kind/channel checks passed
+        // Body and its validators only after the signature/kind/channel checks passed.
+        (v.Body, v.ETag, v.LastModified) = (body, etag, lastModified);
         return (FetchState.Changed, doc);
     }
 
