@@ -136,7 +136,7 @@ internal static class Diagnostics
         var d = new Dictionary<string, object?>();
         // Each probe is isolated. A throw is stored as "ERROR: message" under its key, so one
         // failing probe never loses the rest. The message is not passed through Redact.
-        void Pe(string k, Func<object?> f)
+        void Probe(string k, Func<object?> f)
         {
             try { d[k] = f(); } catch (Exception e) { d[k] = "ERROR: " + e.Message; }
         }
@@ -148,17 +148,17 @@ internal static class Diagnostics
         d["launcherPath"] = AppContext.BaseDirectory;
         d["serverBuild"] = LauncherProfile.ServerBuild;
         d["signedInEmail"] = Social.Email;
-        Pe("windows", () => Environment.OSVersion.VersionString + " | "
+        Probe("windows", () => Environment.OSVersion.VersionString + " | "
             + System.Runtime.InteropServices.RuntimeInformation.OSDescription
             + (Environment.Is64BitOperatingSystem ? " x64" : " x86"));
-        Pe("wine", () => WinePlatform.Version ?? "no");
+        Probe("wine", () => WinePlatform.Version ?? "no");
         if (WinePlatform.IsWine)
         {
-            Pe("wineEmulator", () => WinePlatform.EmulatorHint());
-            Pe("dynamicCode", () => System.Runtime.CompilerServices.RuntimeFeature.IsDynamicCodeSupported
+            Probe("wineEmulator", () => WinePlatform.EmulatorHint());
+            Probe("dynamicCode", () => System.Runtime.CompilerServices.RuntimeFeature.IsDynamicCodeSupported
                 ? "on" : "off (Wine compat)");
         }
-        Pe("windowsBuild", () =>
+        Probe("windowsBuild", () =>
             Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "DisplayVersion", "")
             + " build " + Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion",
                 "CurrentBuild", "") + "." + Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "UBR", ""));
@@ -167,24 +167,24 @@ internal static class Diagnostics
         string? client = null, dataRoot = null;
         // client is set inside the probe. If Find throws, it stays null and every install probe
         // below is skipped.
-        Pe("wowClient", () => client = ClientLocator.Find());
+        Probe("wowClient", () => client = ClientLocator.Find());
         if (client != null)
         {
-            Pe("dataRoot", () => dataRoot = ClientLocator.DataRootFor(client));
-            Pe("clientBuild", () => LauncherProfile.ReadClientIdentityAsync(client).GetAwaiter().GetResult());
-            Pe("gameStateRoot", () => LauncherProfile.GameStateRoot(client, dataRoot));
+            Probe("dataRoot", () => dataRoot = ClientLocator.DataRootFor(client));
+            Probe("clientBuild", () => LauncherProfile.ReadClientIdentityAsync(client).GetAwaiter().GetResult());
+            Probe("gameStateRoot", () => LauncherProfile.GameStateRoot(client, dataRoot));
             var gameFolder = Path.GetDirectoryName(client)!;
             // .build.info sits one level above the game folder. At a drive root, GetDirectoryName
             // returns null and the game folder itself is used.
             var root = Path.GetDirectoryName(gameFolder) ?? gameFolder;
-            Pe("buildInfo", () => ReadText(Path.Combine(root, ".build.info"), 20000));
-            Pe("flavorInfo", () => ReadText(Path.Combine(gameFolder, ".flavor.info"), 2000));
-            Pe("wtfFiles", () => Directory.Exists(Path.Combine(gameFolder, "WTF"))
+            Probe("buildInfo", () => ReadText(Path.Combine(root, ".build.info"), 20000));
+            Probe("flavorInfo", () => ReadText(Path.Combine(gameFolder, ".flavor.info"), 2000));
+            Probe("wtfFiles", () => Directory.Exists(Path.Combine(gameFolder, "WTF"))
                 ? Directory.GetFiles(Path.Combine(gameFolder, "WTF"), "*.wtf")
                     .ToDictionary(Path.GetFileName, f => ReadText(f, 20000)) : null);
-            Pe("gameFolderListing", () => Listing(gameFolder, depth: 1, max: 400, hashMax: 8_000_000));
-            Pe("wowLogs", () => WowLogs(gameFolder, small ? 60 : 200));
-            Pe("gameStateListing", () =>
+            Probe("gameFolderListing", () => Listing(gameFolder, depth: 1, max: 400, hashMax: 8_000_000));
+            Probe("wowLogs", () => WowLogs(gameFolder, small ? 60 : 200));
+            Probe("gameStateListing", () =>
             {
                 var gameState = LauncherProfile.GameStateRoot(client, dataRoot);
                 // Skipped when the game state root is the launcher state root, which
@@ -193,18 +193,18 @@ internal static class Diagnostics
                     ? Listing(gameState, depth: 6, max: 3000, hashMax: 64_000_000) : null;
             });
         }
-        Pe("launcherStateListing", () =>
+        Probe("launcherStateListing", () =>
             Listing(LauncherProfile.StateRoot, depth: 6, max: 3000, hashMax: 64_000_000, skipDir: "logs"));
         // The launcher's *.json files, so a failed run is reconstructable.
-        Pe("receipts", () => SmallJsonFiles(LauncherProfile.StateRoot, small ? 20000 : 400_000));
+        Probe("receipts", () => SmallJsonFiles(LauncherProfile.StateRoot, small ? 20000 : 400_000));
         if (client != null)
-            Pe("gameStateReceipts", () =>
+            Probe("gameStateReceipts", () =>
             {
                 var g = LauncherProfile.GameStateRoot(client, dataRoot);
                 return !SamePath(g, LauncherProfile.StateRoot) ? SmallJsonFiles(g, small ? 20000 : 400_000) : null;
             });
         if (client != null)
-            Pe("gameStateProfileBuildInfos", () =>
+            Probe("gameStateProfileBuildInfos", () =>
             {
                 var ps = Path.Combine(LauncherProfile.GameStateRoot(client, dataRoot), "profiles");
                 if (SamePath(ps, Path.Combine(LauncherProfile.StateRoot, "profiles")) || !Directory.Exists(ps))
@@ -213,19 +213,19 @@ internal static class Diagnostics
                     p => ReadText(Path.Combine(p, ".build.info"), 8000));
             });
         // Where the 7725530 overlay patch files are, with size and SHA-256.
-        Pe("overlay7725530", () => FindNamed(
+        Probe("overlay7725530", () => FindNamed(
             new[] { LauncherProfile.StateRoot, client == null ? null : LauncherProfile.GameStateRoot(client, dataRoot) }, "7725530"));
-        Pe("profileBuildInfos", () =>
+        Probe("profileBuildInfos", () =>
         {
             if (!Directory.Exists(Path.Combine(LauncherProfile.StateRoot, "profiles"))) return null;
             return Directory.GetDirectories(Path.Combine(LauncherProfile.StateRoot, "profiles"))
                 .ToDictionary(Path.GetFileName, p => ReadText(Path.Combine(p, ".build.info"), 8000));
         });
-        Pe("hostsZensazo", () => string.Join("\n",
+        Probe("hostsZensazo", () => string.Join("\n",
             File.ReadAllLines(Path.Combine(Environment.SystemDirectory, "drivers", "etc", "hosts"))
                 .Where(l => l.Contains("zensazo", StringComparison.OrdinalIgnoreCase)
                          || l.Contains("battle.net", StringComparison.OrdinalIgnoreCase))));
-        Pe("launcherLogs", () => LauncherLogs(small ? 400_000 : 3_000_000));
+        Probe("launcherLogs", () => LauncherLogs(small ? 400_000 : 3_000_000));
         return d;
     }
 

@@ -18,9 +18,9 @@ internal static class GameRepair
         var roots = new List<string> { LauncherProfile.StateRoot };
         try
         {
-            string legacy = LauncherProfile.GameStateRoot(client, dataRoot);
-            if (!roots.Contains(legacy, StringComparer.OrdinalIgnoreCase))
-                roots.Add(legacy);
+            string gameRoot = LauncherProfile.GameStateRoot(client, dataRoot);
+            if (!roots.Contains(gameRoot, StringComparer.OrdinalIgnoreCase))
+                roots.Add(gameRoot);
         }
         catch { }
         return roots;

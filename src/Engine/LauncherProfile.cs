@@ -549,7 +549,7 @@ internal static class LauncherProfile
                 ("textLocale", locale.Text),
                 ("audioLocale", locale.Audio)
             };
-            foreach (var (name, envDefault) in requiredSettings)
+            foreach (var (name, installed) in requiredSettings)
             {
                 var matching = lines.Where(line => IsSetting(line, name)).ToList();
                 var current = matching.Count > 0 ? SettingValue(matching[^1], name) : null;
@@ -560,7 +560,7 @@ internal static class LauncherProfile
                 if (selectedLanguage == null && !string.IsNullOrWhiteSpace(current) && NormalizeClientLocale(current) == current) continue;
                 // Prefers the chosen locale, then the last non-blank existing value, then the
                 // installed locale. enGB becomes enUS.
-                var replacement = NormalizeClientLocale(selectedLanguage?.Locale ?? matching.Select(line => SettingValue(line, name)).LastOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? envDefault);
+                var replacement = NormalizeClientLocale(selectedLanguage?.Locale ?? matching.Select(line => SettingValue(line, name)).LastOrDefault(value => !string.IsNullOrWhiteSpace(value)) ?? installed);
                 // Duplicates collapse into one line appended at the end.
                 lines.RemoveAll(line => IsSetting(line, name));
                 lines.Add($"SET {name} \"{NormalizeClientLocale(replacement)}\"");

@@ -27,11 +27,11 @@ namespace ValsaLor.Engine
     {
         internal static void ValidateLanguage(string gameFolder, string locale)
         {
-            string root = File.ReadAllText(Path.Combine(gameFolder, "WTF", "Config.wtf"));
+            string config = File.ReadAllText(Path.Combine(gameFolder, "WTF", "Config.wtf"));
             foreach(string key in new[]{"textLocale", "audioLocale"}) {
                 // Each key needs exactly one SET line whose value equals the locale, compared
                 // case-sensitively; a missing or repeated line rejects.
-                var matches = Regex.Matches(root, "(?im)^\\s*SET\\s+" + key + "\\s+\"([^\"]*)\"\\s*$");
+                var matches = Regex.Matches(config, "(?im)^\\s*SET\\s+" + key + "\\s+\"([^\"]*)\"\\s*$");
                 if(matches.Count != 1 || matches[0].Groups[1].Value != locale)
                     throw LauncherProfile.RequiredGameChange("Close all WoW Beta clients before changing the game language. Then choose the language in the launcher and click Play.", null);
             }

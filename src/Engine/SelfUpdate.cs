@@ -89,7 +89,7 @@ internal static class SelfUpdate
             return null;
         }
 
-        if (UpdateManifest.V(version) <= UpdateManifest.V(LauncherProfile.LauncherVersion))
+        if (UpdateManifest.ParseVersion(version) <= UpdateManifest.ParseVersion(LauncherProfile.LauncherVersion))
         {
             return null;
         }
@@ -199,7 +199,7 @@ internal static class SelfUpdate
 
         // Build metadata after '+' is ignored, e.g. "1.5.0+a1b2c3" becomes "1.5.0".
         var packaged = FileVersionInfo.GetVersionInfo(exe).ProductVersion?.Split('+')[0] ?? "";
-        if (UpdateManifest.V(packaged) != UpdateManifest.V(o.Version))
+        if (UpdateManifest.ParseVersion(packaged) != UpdateManifest.ParseVersion(o.Version))
         {
             throw new InvalidDataException($"The launcher package has version {packaged}, expected {o.Version}.");
         }
@@ -661,12 +661,12 @@ internal static class SelfUpdate
 
         try
         {
-            var current = UpdateManifest.V(LauncherProfile.LauncherVersion);
+            var current = UpdateManifest.ParseVersion(LauncherProfile.LauncherVersion);
             foreach (var dir in Directory.GetDirectories(Dir, "staged-*"))
             {
                 // Staged folders and zips for versions up to the current one are removed. Newer
                 // ones are kept.
-                if (UpdateManifest.V(Path.GetFileName(dir)["staged-".Length..]) <= current)
+                if (UpdateManifest.ParseVersion(Path.GetFileName(dir)["staged-".Length..]) <= current)
                 {
                     try
                     {
@@ -707,7 +707,7 @@ internal static class SelfUpdate
             foreach (var zip in Directory.GetFiles(Dir, ZipPrefix + "*.zip*"))
             {
                 var version = Path.GetFileName(zip)[ZipPrefix.Length..].Split(".zip")[0];
-                if (UpdateManifest.V(version) <= current)
+                if (UpdateManifest.ParseVersion(version) <= current)
                 {
                     try
                     {

@@ -241,7 +241,7 @@ internal static class UpdateManifest
         return Convert.ToHexString(SHA256.HashData(fs)).ToLowerInvariant();
     }
 
-    internal static Version V(string s)
+    internal static Version ParseVersion(string s)
     {
         // "1.2.3" or "1.2.3-3-gabc"; ignore the suffix, missing or non-numeric parts read as 0.
         var parts = s.Split('-', '+')[0].Split('.');
