@@ -12,10 +12,10 @@ internal sealed class GhostButton : Button
     {
         Text = text;
         FlatStyle = FlatStyle.Flat;
-        FlatAppearance.BorderColor    = Color.FromArgb(0x00, 0xAF, 0xD7);
-        FlatAppearance.MouseOverBackColor = Color.FromArgb(0x11, 0x4F, 0x72);
+        FlatAppearance.BorderColor    = Brand.Cyan;
+        FlatAppearance.MouseOverBackColor = Brand.Blue;
         // Pressed reads as committed: the fill steps up to the full accent.
-        FlatAppearance.MouseDownBackColor = Color.FromArgb(0x00, 0x7E, 0xA6);
+        FlatAppearance.MouseDownBackColor = Brand.Blue2;
         BackColor = Color.FromArgb(0x07, 0x28, 0x3E);
         ForeColor = Color.White;
         Font      = Brand.Body(9f, FontStyle.Bold);

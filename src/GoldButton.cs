@@ -71,8 +71,8 @@ internal sealed class GoldButton : Control
                 g.DrawPath(glow, path);
             }
             // luminous lit fill
-            var fillTop = hover ? Color.FromArgb(0x28, 0xCD, 0xF0) : Color.FromArgb(0x00, 0xAF, 0xD7);
-            var fillBot = Color.FromArgb(0x00, 0x7E, 0xA6);
+            var fillTop = hover ? Color.FromArgb(0x28, 0xCD, 0xF0) : Brand.Cyan;
+            var fillBot = Brand.Blue2;
             using var fill = new LinearGradientBrush(Rectangle.Round(r), fillTop, fillBot, 90f);
             fill.InterpolationColors = new ColorBlend {
                 Colors = new[] { fillTop, Color.FromArgb(0x00, 0x93, 0xB2), Color.FromArgb(0x00, 0x68, 0x8C) },

@@ -18,7 +18,7 @@ internal sealed class NoticeDialog : Form
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
         StartPosition = FormStartPosition.CenterParent;
-        BackColor = Color.FromArgb(4, 30, 47);
+        BackColor = Brand.Night;
         ForeColor = Brand.Text;
         Font = Brand.Body();
         AutoScaleMode = AutoScaleMode.Dpi;

@@ -212,7 +212,7 @@ static class Program
         r["battleNetRunning"] = BattleNet.Find().Select(b => b.Name + (b.Path != null ? " @ " + b.Path : "")).ToArray();
         r["wowRunning"] = RunningBetaClients.Count();
         r["activeRealm"] = client == null ? null : Realms.ActiveRealmId(Path.GetDirectoryName(client)!);
-        step("status", () => { var s = beta ? ServerInfo.GetStatusAsync("http://beta.zensazo.example:18090/status").GetAwaiter().GetResult() : ServerInfo.GetStatusAsync().GetAwaiter().GetResult(); if (!s.Reachable) throw new IOException("unreachable"); return s; });
+        step("status", () => { var s = beta ? ServerInfo.GetStatusAsync(Realms.Beta.StatusUrl).GetAwaiter().GetResult() : ServerInfo.GetStatusAsync().GetAwaiter().GetResult(); if (!s.Reachable) throw new IOException("unreachable"); return s; });
         step("news", () => ServerInfo.GetNewsAsync().GetAwaiter().GetResult());
         step("backendInspect", () =>
         {

@@ -33,11 +33,8 @@ internal static class LauncherProfile
     internal static string LauncherVersion { get; } =
         (typeof(LauncherProfile).Assembly.GetName().Version ?? throw new InvalidOperationException("Launcher version metadata is missing.")).ToString(3);
     internal static string ServerHost { get; private set; } = DefaultServerHost;
-    /// <summary>
-    /// Starts at the same value as FallbackServerBuild.
-    /// </summary>
-    internal static string ServerBuild { get; private set; } = "1.60.1.71139";
-    internal static readonly string[] FallbackServerBuilds = ["1.60.1.71139", "1.60.1.71091"];
+    internal static string ServerBuild { get; private set; } = FallbackServerBuild;
+    internal static readonly string[] FallbackServerBuilds = [FallbackServerBuild, "1.60.1.71091"];
     /// <summary>
     /// A copy of the fallbacks, so AcceptsBuild works before any server list arrives.
     /// </summary>
