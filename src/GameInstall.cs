@@ -198,8 +198,7 @@ internal static class GameInstall
         {
 #pragma warning disable SYSLIB0057
             // An unsigned file throws, which leaves signer null and leads to the delete below.
-            using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(
-                System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file));
+            using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
 #pragma warning restore SYSLIB0057
             using var chain = new X509Chain();
             chain.ChainPolicy.ApplicationPolicy.Add(new Oid("1.3.6.1.5.5.7.3.3"));

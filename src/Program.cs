@@ -171,7 +171,7 @@ static class Program
                 return 1;
             }
         }
-        finally { mutex?.Dispose(); }
+        finally { mutex.Dispose(); }
     }
 
     /// <summary>Headless probe: resolve everything the UI does and write the result as JSON.</summary>

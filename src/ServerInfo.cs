@@ -118,7 +118,7 @@ internal static class ServerInfo {
                 foreach (var urlKey in new[] { "url", "link", "href" }) {
                     string candidate = S(n, urlKey).Trim();
                     if (candidate.Length == 0) continue;
-                    if (candidate.StartsWith("/")) candidate = "http://portal.game-server.example/".TrimEnd('/') + candidate;
+                    if (candidate.StartsWith("/")) candidate = "http://portal.game-server.example" + candidate;
                     if (Uri.TryCreate(candidate, UriKind.Absolute, out var u) &&
                         (u.Scheme == Uri.UriSchemeHttp || u.Scheme == Uri.UriSchemeHttps)) {
                         url = u.ToString();

@@ -87,12 +87,11 @@ internal static class LauncherProfile
 
     /// <summary>
     /// Example: with ServerBuilds ["1.60.1.71139", "1.60.1.71091"] and ServerBuild "1.60.1.70999",
-    /// this reads "1.60.1.71139 or 1.60.1.71091 or 1.60.1.70999". The cast gives both branches one
-    /// type.
+    /// this reads "1.60.1.71139 or 1.60.1.71091 or 1.60.1.70999".
     /// </summary>
     internal static string AcceptedText =>
         string.Join(" or ", ServerBuilds.Contains(ServerBuild)
-            ? (IEnumerable<string>)ServerBuilds
+            ? ServerBuilds
             : ServerBuilds.Append(ServerBuild));
     internal static string UpdatingMessage(string build) =>
         "Zensazo is updating for the new game patch. Your game is " + build +
@@ -436,7 +435,7 @@ internal static class LauncherProfile
             throw RequiredGameChange("The private Data junction does not resolve to the prepared game storage.");
         var privateKey = build.PrivateBuildKey;
         // Storage layout: key "abcdef…" lives at config\ab\cd\abcdef…
-        var configPath = Path.Combine(dataTarget, "config", privateKey![..2], privateKey![2..4], privateKey);
+        var configPath = Path.Combine(dataTarget, "config", privateKey[..2], privateKey[2..4], privateKey);
         var configInfo = new FileInfo(configPath);
         if (!configInfo.Exists)
             throw new IOException("The prepared game configuration is missing or has an unexpected size. Verify game data before launching.");

@@ -133,11 +133,10 @@ internal static class UpdateManifest
     internal static JsonDocument? Open(string body, string kind)
     {
         using var env = JsonDocument.Parse(body);
-        byte[] payload, sig;
         // A missing property, bad base64 or malformed JSON also throws, with its own exception
         // type.
-        payload = Convert.FromBase64String(env.RootElement.GetProperty("payload").GetString() ?? "");
-        sig = Convert.FromBase64String(env.RootElement.GetProperty("sig").GetString() ?? "");
+        var payload = Convert.FromBase64String(env.RootElement.GetProperty("payload").GetString() ?? "");
+        var sig = Convert.FromBase64String(env.RootElement.GetProperty("sig").GetString() ?? "");
         if (!Verify(payload, sig))
             throw new InvalidDataException("The " + kind + " manifest signature is not valid.");
         // The exact verified bytes are parsed, so what was signed is what gets used.
